@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Windows;
-using Melrivik.Views;
 
 namespace Melrivik
 {
@@ -21,6 +20,7 @@ namespace Melrivik
 
         protected override void OnStartup(StartupEventArgs e)
         {
+            AppDomain.CurrentDomain.AssemblyResolve += ResolveAssembly;
             bool result;
             // result is false when this name already exists, meaning another copy is running.
             mutex = new Mutex(true, "melrivik.draveto", out result);

@@ -120,7 +120,7 @@ namespace Melrivik
 
         private void btnHelp_Click(object sender, RoutedEventArgs e)
         {
-            BrowserUtils.OpenInWebBrowser(VELLELINConstant.HELP);
+            BrowserUtils.OpenInWebBrowser(PGYConstant.HELP);
 
         }
 
@@ -304,13 +304,13 @@ namespace Melrivik
         private void generateShortCut(string ukey, string type, string packageName)
         {
             BackgroundWorker worker = new BackgroundWorker();
-            string url = VELLELINConstant.UPLOADPREPARE;
+            string url = PGYConstant.UPLOADPREPARE;
             string paraUrlCoded = "uKey={0}&type={1}&packageName={2}&_api_key={3}";
-            paraUrlCoded = string.Format(paraUrlCoded, ukey, type, packageName, VELLELINConstant.API_KEY);
+            paraUrlCoded = string.Format(paraUrlCoded, ukey, type, packageName, PGYConstant.API_KEY);
             worker.DoWork += (s, ev) =>
             {
 
-                result = VELLELINHttpRequest.ProcessRequest(url, paraUrlCoded);
+                result = PGYHttpRequest.ProcessRequest(url, paraUrlCoded);
             };
 
             worker.RunWorkerCompleted += worker_RunWorkerShortcutCompleted;
@@ -396,13 +396,13 @@ namespace Melrivik
         private void validateLogin(string email, string password)
         {
             BackgroundWorker worker = new BackgroundWorker();
-            string url = VELLELINConstant.LOGIN;
+            string url = PGYConstant.LOGIN;
             string paraUrlCoded = "email={0}&password={1}&_api_key={2}";
-            paraUrlCoded = string.Format(paraUrlCoded, email, password, VELLELINConstant.API_KEY);
+            paraUrlCoded = string.Format(paraUrlCoded, email, password, PGYConstant.API_KEY);
             worker.DoWork += (s, ev) =>
             {
 
-                result = VELLELINHttpRequest.ProcessRequest(url, paraUrlCoded);
+                result = PGYHttpRequest.ProcessRequest(url, paraUrlCoded);
             };
 
             worker.RunWorkerCompleted += worker_RunWorkerCompleted2;
@@ -466,23 +466,23 @@ namespace Melrivik
 
             // Deletes icon images left by earlier runs, matched by name prefix. GetFiles throws if
             // the folder is missing.
-            string[] filenames = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory + VELLELINConstant.PYTHONS);
+            string[] filenames = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory + PGYConstant.PYTHONS);
 
             int files = filenames.Count<string>();
             for (int i = 0; i < files; i++)
             {
 
-                if (filenames[i].Contains(VELLELINConstant.IOSFIXEDPICPRE))
+                if (filenames[i].Contains(PGYConstant.IOSFIXEDPICPRE))
                 {
                     File.Delete(filenames[i]);
                 }
 
-                if (filenames[i].Contains(VELLELINConstant.IOSORIGINPICPRE))
+                if (filenames[i].Contains(PGYConstant.IOSORIGINPICPRE))
                 {
                     File.Delete(filenames[i]);
                 }
 
-                if (filenames[i].Contains(VELLELINConstant.ANDROIDICONPICPRE))
+                if (filenames[i].Contains(PGYConstant.ANDROIDICONPICPRE))
                 {
                     File.Delete(filenames[i]);
                 }
