@@ -50,9 +50,13 @@ namespace Melrivik.Common
                 ZipEntry largest = null;
                 foreach (ZipEntry entry in zip)
                 {
-                    string file = entry.Name.Substring(Math.Min(appFolder.Length, entry.Name.Length));
-                    string name = names.FirstOrDefault(n => file.StartsWith(n) && file.EndsWith(".png"));
-                    if (entry.Name.StartsWith(appFolder) && !file.Contains("/") && name != null && (largest == null || entry.Size > largest.Size))
+                    if (!entry.Name.StartsWith(appFolder))
+                    {
+                        continue;
+                    }
+                    string file = entry.Name.Substring(appFolder.Length);
+                    string name = names.FirstOrDefault(n => file.StartsWith(n) && file.EndsWith(".png") && !file.Contains("/"));
+                    if (name != null && (largest == null || entry.Size > largest.Size))
                     {
                         largest = entry;
                         info.Icon = name;

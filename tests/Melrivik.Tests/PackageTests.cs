@@ -56,6 +56,16 @@ namespace Melrivik.Tests
         }
 
         [Fact]
+        public void ReadApkTakesAPlainTextLabelAndAPackageWithoutIcon()
+        {
+            ApkInfo info = ReadApk.ReadApkFromPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "plain-label.apk"));
+
+            Assert.Equal("纯文本名称", info.label);
+            Assert.Equal("0.9-beta", info.versionName);
+            Assert.Null(info.IconOriginPath);
+        }
+
+        [Fact]
         public void ReadIpaReadsInfoPlistAndFixesTheCgbiIcon()
         {
             Color[,] pixels = new Color[6, 5];
@@ -63,7 +73,8 @@ namespace Melrivik.Tests
             {
                 for (int x = 0; x < 6; x++)
                 {
-                    pixels[x, y] = Color.FromArgb(x == y ? 0 : 255, 40 * x, 50 * y, 200 - 30 * x);
+                    // Transparent, half transparent (whose premultiplied value divides back exactly), and opaque.
+                    pixels[x, y] = x == y ? Color.FromArgb(0, 0, 0, 0) : x == y + 1 ? Color.FromArgb(128, 255, 0, 255) : Color.FromArgb(255, 40 * x, 50 * y, 200 - 30 * x);
                 }
             }
             NSDictionary plist = new NSDictionary();
@@ -103,10 +114,36 @@ namespace Melrivik.Tests
                     {
                         Color pixel = icon.GetPixel(x, y);
                         Assert.Equal(pixels[x, y].A, pixel.A);
-                        Assert.Equal(x == y ? Color.Empty.ToArgb() : pixels[x, y].ToArgb(), x == y ? 0 : pixel.ToArgb());
+                        if (pixel.A > 0)
+                        {
+                            Assert.Equal(pixels[x, y].ToArgb(), pixel.ToArgb());
+                        }
                     }
                 }
             }
+        }
+
+        [Fact]
+        public void ReadIpaFallsBackToBundleNameAndIconFileAndKeepsAPlainPng()
+        {
+            MemoryStream png = new MemoryStream();
+            new Bitmap(3, 3).Save(png, System.Drawing.Imaging.ImageFormat.Png);
+            string plist = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><plist version=\"1.0\"><dict>"
+                + "<key>CFBundleIdentifier</key><string>com.melrivik.old</string><key>CFBundleName</key><string>Old</string>"
+                + "<key>CFBundleShortVersionString</key><string>3.0</string><key>CFBundleVersion</key><string>300</string>"
+                + "<key>CFBundleIconFile</key><string>Icon.png</string></dict></plist>";
+            string ipa = WriteZip(".ipa", new Dictionary<string, byte[]>
+            {
+                { "Payload/Old.app/Info.plist", System.Text.Encoding.UTF8.GetBytes(plist) },
+                { "Payload/Old.app/Icon.png", png.ToArray() },
+            });
+
+            IpaInfo info = ReadIpa.ReadIpaFromPath(ipa);
+
+            Assert.Equal("Old", info.Scheme);
+            Assert.Equal("3.0（300）", info.BundleID);
+            Assert.Equal("Icon", info.Icon);
+            Assert.Equal(png.ToArray(), File.ReadAllBytes(info.IconFixedPath));
         }
 
         [Fact]
