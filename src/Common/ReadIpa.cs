@@ -100,7 +100,7 @@ namespace Melrivik.Common
         /// pixels in BGRA with premultiplied alpha) into a standard PNG; a standard PNG comes back
         /// as it is.
         /// </summary>
-        public static byte[] FixPng(byte[] png)
+        private static byte[] FixPng(byte[] png)
         {
             if (Encoding.ASCII.GetString(png, 12, 4) != "CgBI")
             {

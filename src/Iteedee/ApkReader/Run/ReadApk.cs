@@ -72,11 +72,11 @@ namespace Iteedee.ApkReader.Run
                     {
                         info.versionName = ValueText(value, resources, false);
                     }
-                    else if (name == "application" && attributeName == "label" && info.label == null)
+                    else if (name == "application" && attributeName == "label")
                     {
                         info.label = ValueText(value, resources, false);
                     }
-                    else if (name == "application" && attributeName == "icon" && icon == null)
+                    else if (name == "application" && attributeName == "icon")
                     {
                         icon = ValueText(value, resources, true);
                     }
