@@ -108,7 +108,7 @@ namespace Melrivik.Common
             }
             byte[] header = null;
             MemoryStream imageData = new MemoryStream();
-            for (int pos = 8; pos < png.Length; pos += ChunkLength(png, pos) + 12)
+            for (int pos = 8; pos < png.Length; pos += ReadBigEndian(png, pos) + 12)
             {
                 string type = Encoding.ASCII.GetString(png, pos + 4, 4);
                 if (type == "IHDR")
@@ -117,11 +117,11 @@ namespace Melrivik.Common
                 }
                 else if (type == "IDAT")
                 {
-                    imageData.Write(png, pos + 8, ChunkLength(png, pos));
+                    imageData.Write(png, pos + 8, ReadBigEndian(png, pos));
                 }
             }
-            int width = ChunkLength(header, 0);
-            int height = ChunkLength(header, 4);
+            int width = ReadBigEndian(header, 0);
+            int height = ReadBigEndian(header, 4);
             int bytesPerPixel = header[9] == 6 ? 4 : 3;
             int stride = width * bytesPerPixel + 1;
             byte[] rows = new byte[stride * height];
@@ -198,7 +198,7 @@ namespace Melrivik.Common
             }
         }
 
-        private static int ChunkLength(byte[] data, int pos)
+        private static int ReadBigEndian(byte[] data, int pos)
         {
             return data[pos] << 24 | data[pos + 1] << 16 | data[pos + 2] << 8 | data[pos + 3];
         }
