@@ -251,22 +251,30 @@ namespace Melrivik
         }
 
         /// <summary>
-        /// Shared by the overlapping availability checks started while typing; the last one to
-        /// finish decides the state shown.
+        /// The reply of the availability check for the text still in the box; a check started
+        /// while typing whose text has changed since decides nothing.
         /// </summary>
         string appkeyResult;
         private void getAppKeyByShortcut()
         {
             BackgroundWorker worker = new BackgroundWorker();
             string url = PGYConstant.APPKEYBYSHORTCUT;
+            string shortcut = tbShortCut.Text;
             string paraUrlCoded = "shortcut={0}&_api_key={1}";
-            paraUrlCoded = string.Format(paraUrlCoded, Uri.EscapeDataString(tbShortCut.Text), PGYConstant.API_KEY);
+            paraUrlCoded = string.Format(paraUrlCoded, Uri.EscapeDataString(shortcut), PGYConstant.API_KEY);
 
             worker.DoWork += (s, ev) =>
             {
-                appkeyResult = PGYHttpRequest.ProcessRequest(url, paraUrlCoded);
+                ev.Result = PGYHttpRequest.ProcessRequest(url, paraUrlCoded);
             };
-            worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(worker_RunWorkerCompleted1);
+            worker.RunWorkerCompleted += (s, ev) =>
+            {
+                if (ev.Error == null && shortcut.Equals(tbShortCut.Text))
+                {
+                    appkeyResult = (string)ev.Result;
+                    worker_RunWorkerCompleted1(s, ev);
+                }
+            };
 
             worker.WorkerReportsProgress = true;
             worker.RunWorkerAsync();

@@ -343,18 +343,27 @@ namespace Melrivik
             BackgroundWorker worker = new BackgroundWorker();
 
             string url = PGYConstant.APPKEYBYSHORTCUT;
+            string shortcut = tbShortCut.Text;
 
-            // The shortcut text goes into the form body as typed, without URL encoding.
             string paraUrlCoded = "shortcut={0}&_api_key={1}";
-            paraUrlCoded = string.Format(paraUrlCoded,tbShortCut.Text,PGYConstant.API_KEY);
+            paraUrlCoded = string.Format(paraUrlCoded,Uri.EscapeDataString(shortcut),PGYConstant.API_KEY);
 
 
             worker.DoWork += (s, ev) =>
             {
-                this.appkeyResult = PGYHttpRequest.ProcessRequest(url, paraUrlCoded);
+                ev.Result = PGYHttpRequest.ProcessRequest(url, paraUrlCoded);
                 
             };
-            worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(worker_RunWorkerCompleted1);
+            // Only the reply for the text still in the box decides the state shown; a check whose
+            // text has changed since it started is dropped.
+            worker.RunWorkerCompleted += (s, ev) =>
+            {
+                if (ev.Error == null && shortcut.Equals(tbShortCut.Text))
+                {
+                    this.appkeyResult = (string)ev.Result;
+                    worker_RunWorkerCompleted1(s, ev);
+                }
+            };
             worker.WorkerReportsProgress = true;
             worker.RunWorkerAsync();
         }
@@ -407,8 +416,8 @@ namespace Melrivik
                     spErrorMsg.Visibility = Visibility.Collapsed;
                     lblError.Content = "";
                     btnPublish.IsEnabled = true;
-                    // A check is started for every change of 4 or more characters. Each check
-                    // writes appkeyResult, which the completion handler then reads.
+                    // A check is started for every change of 4 or more characters; the one for
+                    // the current text sets appkeyResult, which the completion handler then reads.
                     getAppKeyByShortcut();
 
 

@@ -48,10 +48,11 @@ namespace Melrivik
         private IpaInfo ipaInfo;
 
         /// <summary>
-        /// Both the login check and the shortcut request write this field; each completion handler
-        /// reads it after its own worker finishes.
+        /// The shortcut request and the login check each write their own field, which their
+        /// completion handler reads after the worker finishes.
         /// </summary>
         private string result;
+        private string loginResult;
 
         public MainWindow()
         {
@@ -266,6 +267,13 @@ namespace Melrivik
         /// </summary>
         private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A package that cannot be read leaves no info to ask the service about.
+            if (e.Error != null)
+            {
+                EndProcessing();
+                MessageBoxEx.Show(this, "安装包解析失败，请确认文件是否正确");
+                return;
+            }
             if (type.Equals("1"))
             {
                 generateShortCut(UserModel.GetCurentUser().userKey, "ios", ipaInfo.Identifier);
@@ -398,11 +406,11 @@ namespace Melrivik
             BackgroundWorker worker = new BackgroundWorker();
             string url = PGYConstant.LOGIN;
             string paraUrlCoded = "email={0}&password={1}&_api_key={2}";
-            paraUrlCoded = string.Format(paraUrlCoded, email, password, PGYConstant.API_KEY);
+            paraUrlCoded = string.Format(paraUrlCoded, Uri.EscapeDataString(email), Uri.EscapeDataString(password), PGYConstant.API_KEY);
             worker.DoWork += (s, ev) =>
             {
 
-                result = PGYHttpRequest.ProcessRequest(url, paraUrlCoded);
+                loginResult = PGYHttpRequest.ProcessRequest(url, paraUrlCoded);
             };
 
             worker.RunWorkerCompleted += worker_RunWorkerCompleted2;
@@ -415,9 +423,9 @@ namespace Melrivik
         /// </summary>
         private void worker_RunWorkerCompleted2(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (!string.IsNullOrWhiteSpace(result))
+            if (!string.IsNullOrWhiteSpace(loginResult))
             {
-                JObject jo = JObject.Parse(result);
+                JObject jo = JObject.Parse(loginResult);
                 if ("0".Equals(jo["code"].ToString()))
                 {
 
@@ -435,6 +443,7 @@ namespace Melrivik
                     lblUsernme.Visibility = Visibility.Hidden;
                     btnLogout.Visibility = Visibility.Hidden;
                     btnAllUploaded.Visibility = Visibility.Hidden;
+                    separator.Visibility = Visibility.Hidden;
 
                     myAppListControl.appList.Clear();
                 }

@@ -4,12 +4,14 @@ using System.ComponentModel;
 using System.IO;
 using System.Net;
 using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Melrivik.Common
 {
     /// <summary>
     /// The HTTP calls to the distribution service. Both return the reply's text, or an empty string
-    /// when the call fails, which every caller tests for.
+    /// when the call fails or the reply is not a JSON object, which every caller tests for.
     /// </summary>
     public class PGYHttpRequest
     {
@@ -33,6 +35,11 @@ namespace Melrivik.Common
             }
             catch (WebException)
             {
+                return string.Empty;
+            }
+            catch (IOException)
+            {
+                // A connection lost while the body is written.
                 return string.Empty;
             }
         }
@@ -103,7 +110,18 @@ namespace Melrivik.Common
             using (WebResponse response = request.GetResponse())
             using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
             {
-                return reader.ReadToEnd();
+                // Every reply of the service is a JSON object; anything else, such as an error page,
+                // is a failed call.
+                string reply = reader.ReadToEnd();
+                try
+                {
+                    JObject.Parse(reply);
+                    return reply;
+                }
+                catch (JsonReaderException)
+                {
+                    return string.Empty;
+                }
             }
         }
     }

@@ -61,9 +61,8 @@ namespace Melrivik.Controls
             BackgroundWorker worker = new BackgroundWorker();
             String url = PGYConstant.FORGETPASSWORD;
 
-            // The e-mail text is inserted as typed, without URL encoding.
             var paraUrlCoded = "email={0}&_api_key={1}";
-            paraUrlCoded = string.Format(paraUrlCoded, txtEmail.Text, PGYConstant.API_KEY);
+            paraUrlCoded = string.Format(paraUrlCoded, Uri.EscapeDataString(txtEmail.Text), PGYConstant.API_KEY);
 
             worker.DoWork += (s, ev) =>
             {
@@ -75,9 +74,7 @@ namespace Melrivik.Controls
         }
         private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // An empty or whitespace result skips parsing, and the progress dialog is then left
-            // open.
-            if (!String.IsNullOrWhiteSpace(this.result))
+            if (e.Error == null && !String.IsNullOrWhiteSpace(this.result))
             {
                 JObject obj = JObject.Parse(this.result);
                 // A "code" of "0" counts as success; any other code shows the service's "message"
@@ -96,6 +93,11 @@ namespace Melrivik.Controls
                     MessageBoxEx.Show(this.parentWindow, obj["message"].ToString());
                 }
 
+            }
+            else
+            {
+                dlgLoading.CloseAsync();
+                MessageBoxEx.Show(this.parentWindow, "请求失败，请稍后重试");
             }
 
         }

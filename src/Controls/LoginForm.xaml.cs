@@ -96,8 +96,7 @@ namespace Melrivik.Controls
 
 		private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
-			// On an empty or whitespace reply nothing happens, so the progress dialog stays open.
-			if (!string.IsNullOrWhiteSpace(result))
+			if (e.Error == null && !string.IsNullOrWhiteSpace(result))
 			{
 				JObject jobj = JObject.Parse(result);
 				// A code of "0" means success; any other code shows the service message instead.
@@ -122,6 +121,11 @@ namespace Melrivik.Controls
 					dlgLoading.CloseAsync();
 					MessageBoxEx.Show(parentWindow, jobj["message"].ToString());
 				}
+			}
+			else
+			{
+				dlgLoading.CloseAsync();
+				MessageBoxEx.Show(parentWindow, "请求失败，请稍后重试");
 			}
 		}
 

@@ -40,8 +40,7 @@ namespace Melrivik.Controls
 
 
         /// <summary>
-        /// Filled on the worker thread and read in the completion handler; stays empty if the
-        /// request returns nothing, in which case no dialog is closed.
+        /// Filled on the worker thread and read in the completion handler.
         /// </summary>
         private string result = string.Empty;
         /// <summary>
@@ -99,9 +98,7 @@ namespace Melrivik.Controls
             BackgroundWorker worker = new BackgroundWorker();
             string url = PGYConstant.REGISTER;
             string paraUrlCoded = "email={0}&password={1}&name={2}&_api_key={3}";
-            // Field values are inserted as typed, without URL encoding, so an ampersand or equals
-            // sign in any of them changes the form fields sent.
-            paraUrlCoded = string.Format(paraUrlCoded, txtEmail.Text, txtPassword.Password, txtUsername.Text, Constants.PGYConstant.API_KEY);
+            paraUrlCoded = string.Format(paraUrlCoded, Uri.EscapeDataString(txtEmail.Text), Uri.EscapeDataString(txtPassword.Password), Uri.EscapeDataString(txtUsername.Text), Constants.PGYConstant.API_KEY);
             worker.DoWork += (s, ev) =>
             {
                 // Runs off the UI thread; only the captured strings are used here, never the
@@ -116,8 +113,7 @@ namespace Melrivik.Controls
 
         private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // An empty or whitespace reply leaves the loading dialog open and shows nothing.
-            if (!string.IsNullOrWhiteSpace(result))
+            if (e.Error == null && !string.IsNullOrWhiteSpace(result))
             { 
                 JObject resultJson = JObject.Parse(result);
                 // Code "0" means success; the data object must then hold userName, userEmail and
@@ -145,6 +141,11 @@ namespace Melrivik.Controls
                     MessageBoxEx.Show(parentWindow, resultJson["message"].ToString());
                 }
 
+            }
+            else
+            {
+                dlgLoading.CloseAsync();
+                MessageBoxEx.Show(parentWindow, "请求失败，请稍后重试");
             }
         }
 

@@ -24,7 +24,7 @@ namespace Melrivik.Models
             set
             {
                 appKey = value;
-                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("appKey")); };
+                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("AppKey")); };
 
             }
         }
@@ -36,7 +36,7 @@ namespace Melrivik.Models
             set
             {
                 appName = value;
-                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("appName")); };
+                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("AppName")); };
             }
         }
         string appBuaildVersion;
@@ -47,7 +47,7 @@ namespace Melrivik.Models
             set
             {
                 appBuaildVersion = value;
-                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("appBuaildVersion")); };
+                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("AppBuildVersion")); };
             }
         }
         string appVersionNo;
@@ -58,7 +58,7 @@ namespace Melrivik.Models
             set
             {
                 appVersionNo = value;
-                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("appVersionNo")); };
+                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("AppVersionNo")); };
             }
         }
         string appIcon;
@@ -69,7 +69,7 @@ namespace Melrivik.Models
             set
             {
                 appIcon = value;
-                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("appIcon")); };
+                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("AppIcon")); };
             }
         }
         string appType;
@@ -80,7 +80,7 @@ namespace Melrivik.Models
             set
             {
                 appType = value;
-                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("appType")); };
+                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("AppType")); };
             }
         }
         string appIdentifier;
@@ -91,7 +91,7 @@ namespace Melrivik.Models
             set
             {
                 appIdentifier = value;
-                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("appIdentifier")); };
+                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("AppIdentifier")); };
             }
         }
         /// <summary>
@@ -105,7 +105,7 @@ namespace Melrivik.Models
             set
             {
                 appCreated = value;
-                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("appCreated")); };
+                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("AppCreated")); };
             }
         }
         /// <summary>
@@ -119,7 +119,7 @@ namespace Melrivik.Models
             set
             {
                 appFileSize = value;
-                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("appFileSize")); };
+                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("AppFileSize")); };
             }
         }
         string appVersion;
@@ -130,7 +130,7 @@ namespace Melrivik.Models
             set
             {
                 appVersion = value;
-                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("appVersion")); };
+                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("AppVersion")); };
             }
         }
         string appTypeFlag;
@@ -141,7 +141,7 @@ namespace Melrivik.Models
             set
             {
                 appTypeFlag = value;
-                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("appTypeFlag")); };
+                if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("AppTypeFlag")); };
             }
         }
 

@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Claunia.PropertyList;
 using ICSharpCode.SharpZipLib.Zip;
@@ -171,6 +172,22 @@ namespace Melrivik.Tests
             Assert.Equal(shortcut, again["data"]["shortcutUrl"].ToString());
             Assert.Equal("2", again["data"]["parentApp"]["a_is_publish_to_public"].ToString());
             Assert.Equal(app["appKey"].ToString(), AppKeyByShortcut(shortcut)["data"]["appKey"].ToString());
+        }
+
+        [Fact]
+        public void AppListRowsTellChangesUnderTheirPropertyNames()
+        {
+            // The rows of MyAppListControl bind to these names.
+            foreach (PropertyInfo property in typeof(AppModel).GetProperties())
+            {
+                AppModel model = new AppModel();
+                string changed = null;
+                model.PropertyChanged += (s, e) => changed = e.PropertyName;
+
+                property.SetValue(model, "1");
+
+                Assert.Equal(property.Name, changed);
+            }
         }
 
         [Fact]

@@ -1,4 +1,7 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Melrivik.Common;
 using Melrivik.Constants;
@@ -24,7 +27,7 @@ namespace Melrivik.Tests
         /// </summary>
         internal static JToken Register(string email, string password)
         {
-            JObject reply = Call(PGYConstant.REGISTER, string.Format("email={0}&password={1}&name={2}&_api_key={3}", email, password, "张三", PGYConstant.API_KEY));
+            JObject reply = Call(PGYConstant.REGISTER, string.Format("email={0}&password={1}&name={2}&_api_key={3}", Uri.EscapeDataString(email), Uri.EscapeDataString(password), Uri.EscapeDataString("张三"), PGYConstant.API_KEY));
             Assert.Equal("0", reply["code"].ToString());
             return reply["data"];
         }
@@ -51,6 +54,30 @@ namespace Melrivik.Tests
             Assert.Equal("张三", login["data"]["userName"].ToString());
             Assert.Equal(email, login["data"]["userEmail"].ToString());
             Assert.Equal(registered["userKey"].ToString(), login["data"]["userKey"].ToString());
+        }
+
+        [Fact]
+        public void AReplyThatIsNotJsonIsAFailedCall()
+        {
+            // An error page sent with status 200, as a proxy may answer.
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            using (HttpListener listener = new HttpListener())
+            {
+                listener.Prefixes.Add(url);
+                listener.Start();
+                listener.BeginGetContext(ar =>
+                {
+                    HttpListenerContext context = listener.EndGetContext(ar);
+                    byte[] page = Encoding.UTF8.GetBytes("<html><body>502 Bad Gateway</body></html>");
+                    context.Response.OutputStream.Write(page, 0, page.Length);
+                    context.Response.Close();
+                }, null);
+
+                Assert.Equal(string.Empty, PGYHttpRequest.ProcessRequest(url, "email=a%40example.com&_api_key=" + PGYConstant.API_KEY));
+            }
         }
 
         [Fact]
@@ -95,8 +122,8 @@ namespace Melrivik.Tests
             Assert.True(UserModel.isLogged());
             Assert.Equal(user.userKey, stored.userKey);
             Assert.Equal("张三", stored.userName);
-            // MainWindow.validateLogin sends the stored e-mail and password as they are.
-            Assert.Equal("0", Call(PGYConstant.LOGIN, string.Format("email={0}&password={1}&_api_key={2}", stored.userEmail, stored.userPassword, PGYConstant.API_KEY))["code"].ToString());
+            // MainWindow.validateLogin sends the stored e-mail and password.
+            Assert.Equal("0", Login(stored.userEmail, stored.userPassword)["code"].ToString());
 
             UserModel.ClearCurrentUser();
 
