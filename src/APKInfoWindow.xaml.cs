@@ -272,7 +272,7 @@ namespace Melrivik
                 if (ev.Error == null && shortcut.Equals(tbShortCut.Text))
                 {
                     appkeyResult = (string)ev.Result;
-                    worker_RunWorkerCompleted1(s, ev);
+                    worker_RunWorkerAppKeyCompleted(s, ev);
                 }
             };
 
@@ -280,7 +280,7 @@ namespace Melrivik
             worker.RunWorkerAsync();
         }
 
-        private void worker_RunWorkerCompleted1(object sender, RunWorkerCompletedEventArgs e)
+        private void worker_RunWorkerAppKeyCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             if (!string.IsNullOrWhiteSpace(appkeyResult))
             {

@@ -361,14 +361,14 @@ namespace Melrivik
                 if (ev.Error == null && shortcut.Equals(tbShortCut.Text))
                 {
                     this.appkeyResult = (string)ev.Result;
-                    worker_RunWorkerCompleted1(s, ev);
+                    worker_RunWorkerAppKeyCompleted(s, ev);
                 }
             };
             worker.WorkerReportsProgress = true;
             worker.RunWorkerAsync();
         }
 
-        private void worker_RunWorkerCompleted1(object sender, RunWorkerCompletedEventArgs e)
+        private void worker_RunWorkerAppKeyCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             if (!string.IsNullOrWhiteSpace(appkeyResult))
             {

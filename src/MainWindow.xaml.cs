@@ -77,7 +77,7 @@ namespace Melrivik
                 myAppListControl.StartRequest();
                 UserModel user = UserModel.GetCurentUser();
                 // Re-sends the stored credentials. If the server rejects them,
-                // worker_RunWorkerCompleted2 reverts the UI that was just shown.
+                // worker_RunWorkerLoginCompleted reverts the UI that was just shown.
                 validateLogin(user.userEmail, user.userPassword);
             }
             else
@@ -413,7 +413,7 @@ namespace Melrivik
                 loginResult = PGYHttpRequest.ProcessRequest(url, paraUrlCoded);
             };
 
-            worker.RunWorkerCompleted += worker_RunWorkerCompleted2;
+            worker.RunWorkerCompleted += worker_RunWorkerLoginCompleted;
             worker.RunWorkerAsync();
         }
 
@@ -421,7 +421,7 @@ namespace Melrivik
         /// An empty response changes nothing. A non-zero code switches the UI to the logged-out
         /// look, but the stored user is not cleared here.
         /// </summary>
-        private void worker_RunWorkerCompleted2(object sender, RunWorkerCompletedEventArgs e)
+        private void worker_RunWorkerLoginCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             if (!string.IsNullOrWhiteSpace(loginResult))
             {
