@@ -298,8 +298,8 @@ namespace Melrivik
                     // returned by the server.
                     downloadUrl = PGYConstant.RES + json["data"]["appShortcutUrl"].ToString();
                     
-                    MessageDialogResult rusult = await this.ShowMessageAsync("", "上传完成，是否在浏览器中打开下载页面？", MessageDialogStyle.AffirmativeAndNegative, settings);
-                    if (rusult == MessageDialogResult.Negative)
+                    MessageDialogResult dialogResult = await this.ShowMessageAsync("", "上传完成，是否在浏览器中打开下载页面？", MessageDialogStyle.AffirmativeAndNegative, settings);
+                    if (dialogResult == MessageDialogResult.Negative)
                     {
                         String path = BrowserUtils.GetDefaultWebBrowserFilePath();
                         if (!string.IsNullOrEmpty(path))

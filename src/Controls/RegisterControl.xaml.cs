@@ -120,16 +120,16 @@ namespace Melrivik.Controls
                 // userKey or the indexer returns null and ToString throws.
                 if ("0".Equals(resultJson["code"].ToString()))
                 {
-                    UserModel gCUser = new UserModel();
-                    gCUser.userName = resultJson["data"]["userName"].ToString();
-                    gCUser.userEmail = resultJson["data"]["userEmail"].ToString();
+                    UserModel user = new UserModel();
+                    user.userName = resultJson["data"]["userName"].ToString();
+                    user.userEmail = resultJson["data"]["userEmail"].ToString();
                     // The password is taken from the box rather than the reply, since the reply
                     // does not carry it.
-                    gCUser.userPassword = txtPassword.Password.ToString();
-                    gCUser.userKey = resultJson["data"]["userKey"].ToString();
-                    gCUser.SetClientUsers(gCUser);
+                    user.userPassword = txtPassword.Password.ToString();
+                    user.userKey = resultJson["data"]["userKey"].ToString();
+                    user.SetClientUsers(user);
 
-                    LoginFinishedEventArgs args = new LoginFinishedEventArgs(gCUser.userName);
+                    LoginFinishedEventArgs args = new LoginFinishedEventArgs(user.userName);
                     // Listeners receive the name the server returned, which may differ from what
                     // was typed.
                     LoginFinishedEvent(this, args);
