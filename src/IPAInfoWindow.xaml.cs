@@ -45,8 +45,8 @@ namespace Melrivik
         {
             tbBaseUrl.Text = PGYConstant.RES;
 
-            txtName.Text = ipaInfo.Scheme;
-            lblVersion.Content = ipaInfo.BundleID;
+            txtName.Text = ipaInfo.Name;
+            lblVersion.Content = ipaInfo.Version;
             lblIdentify.Content = ipaInfo.Identifier;
             tbShortCut.Text = ipaInfo.Shortcut;
 

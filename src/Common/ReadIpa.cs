@@ -34,8 +34,8 @@ namespace Melrivik.Common
                 string appFolder = plistEntry.Name.Substring(0, plistEntry.Name.Length - "Info.plist".Length);
                 NSDictionary plist = (NSDictionary)PropertyListParser.Parse(ReadApk.ReadEntry(zip, plistEntry.Name));
                 info.Identifier = Text(plist, "CFBundleIdentifier");
-                info.Scheme = Text(plist, "CFBundleDisplayName") ?? Text(plist, "CFBundleName");
-                info.BundleID = Text(plist, "CFBundleShortVersionString") + "（" + Text(plist, "CFBundleVersion") + "）";
+                info.Name = Text(plist, "CFBundleDisplayName") ?? Text(plist, "CFBundleName");
+                info.Version = Text(plist, "CFBundleShortVersionString") + "（" + Text(plist, "CFBundleVersion") + "）";
 
                 List<string> names = new List<string>();
                 NSDictionary icons = plist.ObjectForKey("CFBundleIcons") as NSDictionary;

@@ -12,11 +12,11 @@ namespace Melrivik.Models
         /// <summary>
         /// The app's name: CFBundleDisplayName, else CFBundleName.
         /// </summary>
-        public string Scheme { get; set; }
+        public string Name { get; set; }
         /// <summary>
         /// The version as shown: CFBundleShortVersionString（CFBundleVersion）.
         /// </summary>
-        public string BundleID { get; set; }
+        public string Version { get; set; }
         /// <summary>
         /// The icon's name from Info.plist; empty when it names none.
         /// </summary>

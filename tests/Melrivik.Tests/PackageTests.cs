@@ -101,8 +101,8 @@ namespace Melrivik.Tests
             IpaInfo info = ReadIpa.ReadIpaFromPath(ipa);
 
             Assert.Equal("com.melrivik.ios", info.Identifier);
-            Assert.Equal("演示", info.Scheme);
-            Assert.Equal("1.2（34）", info.BundleID);
+            Assert.Equal("演示", info.Name);
+            Assert.Equal("1.2（34）", info.Version);
             Assert.Equal("AppIcon60x60", info.Icon);
             Assert.Contains(PGYConstant.IOSORIGINPICPRE, Path.GetFileName(info.IconOriginPath));
             Assert.Equal(cgbi, File.ReadAllBytes(info.IconOriginPath));
@@ -141,8 +141,8 @@ namespace Melrivik.Tests
 
             IpaInfo info = ReadIpa.ReadIpaFromPath(ipa);
 
-            Assert.Equal("Old", info.Scheme);
-            Assert.Equal("3.0（300）", info.BundleID);
+            Assert.Equal("Old", info.Name);
+            Assert.Equal("3.0（300）", info.Version);
             Assert.Equal("Icon", info.Icon);
             Assert.Equal(png.ToArray(), File.ReadAllBytes(info.IconFixedPath));
         }
