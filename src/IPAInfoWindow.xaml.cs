@@ -84,11 +84,11 @@ namespace Melrivik
             // two places. For example, 512000 bytes shows as 500K and 1572864 bytes shows as 1.5M.
             if (fs.Length < 1048576)
             {
-                size = Math.Round((double)(fs.Length / 1024.0), 2) + "K";
+                size = Math.Round(fs.Length / 1024.0, 2) + "K";
             }
             else
             {
-                size = Math.Round((double)((fs.Length / 1024.0) / 1024.0), 2) + "M";
+                size = Math.Round(fs.Length / 1024.0 / 1024.0, 2) + "M";
             }
             fs.Close();
 
@@ -216,8 +216,7 @@ namespace Melrivik
             controller.SetProgress(0.0);
             controller.SetCancelable(true);
 
-            string fileName = this.UploadFilePath;
-            this.initBackgoundWorker(fileName);
+            this.initBackgoundWorker(this.UploadFilePath);
         }
 
         private void initBackgoundWorker(string fileName)

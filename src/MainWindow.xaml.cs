@@ -286,16 +286,6 @@ namespace Melrivik
 
         private void ReceiveValues(object sender, EventArgs e)
         {
-            if (e is Controls.LoginForm.LoginFinishedEventArgs)
-            {
-                string name_ = (e as Controls.LoginForm.LoginFinishedEventArgs).Name;
-            }
-
-            if (e is Controls.RegisterControl.LoginFinishedEventArgs)
-            {
-                string name_ = (e as Controls.RegisterControl.LoginFinishedEventArgs).Name;
-            }
-
             setLoginStatus();
         }
 
@@ -477,7 +467,7 @@ namespace Melrivik
             // the folder is missing.
             string[] filenames = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory + PGYConstant.PYTHONS);
 
-            int files = filenames.Count<string>();
+            int files = filenames.Length;
             for (int i = 0; i < files; i++)
             {
 

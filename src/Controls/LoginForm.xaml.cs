@@ -108,7 +108,7 @@ namespace Melrivik.Controls
 					user.userEmail = jobj["data"]["userEmail"].ToString();
 					// Password comes from the box, not the reply, so it is the exact text the user
 					// typed.
-					user.userPassword = txtPassword.Password.ToString();
+					user.userPassword = txtPassword.Password;
 					user.userKey = jobj["data"]["userKey"].ToString();
 					user.SetClientUsers(user);
 					LoginFinishedEventArgs args = new LoginFinishedEventArgs(user.userName);

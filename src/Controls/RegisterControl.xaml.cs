@@ -125,7 +125,7 @@ namespace Melrivik.Controls
                     user.userEmail = resultJson["data"]["userEmail"].ToString();
                     // The password is taken from the box rather than the reply, since the reply
                     // does not carry it.
-                    user.userPassword = txtPassword.Password.ToString();
+                    user.userPassword = txtPassword.Password;
                     user.userKey = resultJson["data"]["userKey"].ToString();
                     user.SetClientUsers(user);
 
@@ -303,8 +303,8 @@ namespace Melrivik.Controls
 
         private void cbAgree_Click(object sender, RoutedEventArgs e)
         {
-            // True when the box is unchecked or indeterminate.
-            if (cbAgree.IsChecked == !true)
+            // True when the box is unchecked.
+            if (cbAgree.IsChecked == false)
             {
                 spErrorMsg.Visibility = System.Windows.Visibility.Visible;
                 lblError.Content = "你必须同意服务条款";

@@ -34,7 +34,7 @@ namespace Iteedee.ApkReader.Run
                             // Output name is index, a dash and the last path segment, e.g. index 2
                             // and "res/drawable/icon.png" give "2-icon.png"; File.Create
                             // overwrites an existing file.
-                            string fullFileName = Path.Combine(FilePathToSave, string.Format("{0}-{1}", index, fileResourceLocation.Split(Convert.ToChar("/")).Last()));
+                            string fullFileName = Path.Combine(FilePathToSave, string.Format("{0}-{1}", index, fileResourceLocation.Split('/').Last()));
                             using (Stream stream = zipFile.GetInputStream(entry))
                             {
                                 using (FileStream fs = File.Create(fullFileName))
