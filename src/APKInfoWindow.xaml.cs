@@ -1,4 +1,3 @@
-using Caliburn.Micro;
 using System;
 using System.Collections.Specialized;
 using System.ComponentModel;
