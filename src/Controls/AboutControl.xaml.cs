@@ -1,18 +1,8 @@
-#pragma warning disable 1591
-
 namespace Melrivik.Controls {
     using System;
-    using System.Diagnostics.CodeAnalysis;
     using System.Windows;
-    using System.Windows.Automation;
     using System.Windows.Controls;
-    using System.Windows.Controls.Primitives;
     using System.Windows.Documents;
-    using System.Windows.Ink;
-    using System.Windows.Markup;
-    using System.Windows.Media.Animation;
-    using System.Windows.Media.Media3D;
-    using System.Windows.Media.TextFormatting;
     
     
     /// <summary>
